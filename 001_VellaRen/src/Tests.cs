@@ -153,7 +153,7 @@ namespace VellaRen {
       settings.AutoCheckUpdates = false; Check(!UpdateService.IsDue(settings, now.AddDays(2)), "Automatic update checks honor opt-out");
       settings.AutoCheckUpdates = true; Check(UpdateService.IsDue(settings, now.AddDays(-1)), "Update checks recover when the system clock moves backwards");
       var parsed = UpdateService.Parse("{\"schema\":1,\"version\":\"9.0.0\",\"downloadUrl\":\"https://unrelated.invalid/evil.exe\"}");
-      Check(parsed.Version > UpdateService.CurrentVersion && parsed.DownloadUrl == "https://pritatro.com/downloads/rally/9.0.0/Rally-9.0.0-Windows.zip", "Newer update versions produce only the fixed official ZIP URL");
+      Check(parsed.Version > UpdateService.CurrentVersion && parsed.DownloadUrl == "https://updates.example/downloads/rally/9.0.0/Rally-9.0.0-Windows.zip", "Newer update versions produce only the fixed official ZIP URL");
       Check(UpdateService.Parse("{\"schema\":1,\"version\":\"0.1.0\"}").Version < UpdateService.CurrentVersion, "Version comparison recognizes older releases without offering a downgrade");
       var rejected = false; try { UpdateService.Parse("{\"schema\":1,\"version\":\"1.2.3/evil\"}"); } catch (InvalidDataException) { rejected = true; }
       Check(rejected, "Update version strings cannot inject paths or commands");
@@ -369,7 +369,7 @@ namespace VellaRen {
       public bool Fail;
       public bool SafeRequest;
       protected override System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage> SendAsync(System.Net.Http.HttpRequestMessage request, System.Threading.CancellationToken cancel) {
-        SafeRequest = request.Method == System.Net.Http.HttpMethod.Get && request.RequestUri.AbsoluteUri == "https://pritatro.com/downloads/rally/latest.json" && request.Content == null && request.Headers.Authorization == null && !request.Headers.Contains("Cookie");
+        SafeRequest = request.Method == System.Net.Http.HttpMethod.Get && request.RequestUri.AbsoluteUri == "https://updates.example/downloads/rally/latest.json" && request.Content == null && request.Headers.Authorization == null && !request.Headers.Contains("Cookie");
         if (Fail) throw new System.Net.Http.HttpRequestException("Fixture offline");
         return System.Threading.Tasks.Task.FromResult(new System.Net.Http.HttpResponseMessage(Status) { Content = new System.Net.Http.StringContent(Payload, System.Text.Encoding.UTF8, "application/json") });
       }
