@@ -145,6 +145,7 @@ namespace VellaRen
             accountView = Find<ComboBox>("AccountView");
             updateNotice = Find<Button>("UpdateNotice");
             var views = new Dictionary<string, string> { { "NavLibrary", "Library" }, { "NavAll", "All" }, { "NavFavorites", "Favorites" }, { "NavRecent", "Recent" }, { "NavSteam", "Steam" }, { "NavEpic", "Epic" }, { "NavEA", "EA" }, { "NavXbox", "Xbox" }, { "NavLaunchBox", "LaunchBox" }, { "NavOther", "Other" } };
+            var active = new SolidColorBrush(Color.FromRgb(0x3D, 0x2F, 0x4D));
             foreach (var nav in views)
             {
                 var button = Find<Button>(nav.Key);
@@ -152,10 +153,11 @@ namespace VellaRen
                 {
                     view = nav.Value;
                     foreach (var other in views.Keys) Find<Button>(other).ClearValue(Control.BackgroundProperty);
-                    button.Background = new SolidColorBrush(Color.FromRgb(0x3D, 0x2F, 0x4D));
+                    button.Background = active;
                     ShowView();
                 };
             }
+            Find<Button>("NavLibrary").Background = active;
             // Cards are Buttons inside the item template; their Click bubbles up to Games.
             games.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((sender, e) =>
             {
@@ -311,6 +313,11 @@ namespace VellaRen
             var store = new CatalogStore { Source = account.Source, AccountId = account.AccountId, AccountLabel = account.Label, State = "ready", UpdatedUtc = DateTime.UtcNow.ToString("o"), Games = result.Games };
             var index = snapshot.Stores.FindIndex(s => s.Source == account.Source && s.AccountId == account.AccountId);
             if (index >= 0) snapshot.Stores[index] = store; else snapshot.Stores.Add(store);
+            CatalogChanged();
+        }
+
+        void CatalogChanged()
+        {
             Catalog.Save(snapshot, data);
             Catalog.Apply(library, snapshot);
             Save();
@@ -323,11 +330,7 @@ namespace VellaRen
             accounts.Remove(account);
             DirectAccounts.Save(accounts, data);
             snapshot.Stores.RemoveAll(s => s.Source == account.Source && s.AccountId == account.AccountId);
-            Catalog.Save(snapshot, data);
-            Catalog.Apply(library, snapshot);
-            Save();
-            ShowAccounts();
-            ShowView();
+            CatalogChanged();
         }
 
         void Play(Game game)
@@ -400,7 +403,7 @@ namespace VellaRen
                     library.Games.Add(game);
                 }
                 game.Title = title.Text.Trim(); game.Source = (string)source.SelectedItem; game.Target = launch;
-                game.Arguments = arguments.Text; game.WorkingDirectory = work; game.Artwork = artwork.Text.Trim();
+                game.Arguments = arguments.Text; game.WorkingDirectory = work; game.Artwork = artwork.Text.Trim() == "" ? null : artwork.Text.Trim();
                 game.CustomLaunch = true;
                 game.Missing = !Launch.IsUri(launch) && !File.Exists(launch);
                 selected = game;
