@@ -148,7 +148,8 @@ namespace VellaRen
             {
                 read();
                 result.SuccessfulSources.Add(source);
-                result.Messages.Add(source + ": " + (result.Games.Count - before) + " games found.");
+                int found = result.Games.Count - before;
+                result.Messages.Add(source + ": " + found + (found == 1 ? " game" : " games") + " found.");
             }
             catch (Exception ex) { result.Messages.Add(source + " couldn't be read: " + ex.Message); }
         }
