@@ -49,15 +49,20 @@ namespace VellaRen
             return "com.epicgames.launcher://apps/" + Uri.EscapeDataString(space + ":" + item + ":" + app) + "?action=launch&silent=true";
         }
 
+        /// <summary>
+        /// The string that a pasted JSON page holds under key; null when the text is no such page.
+        /// </summary>
+        static string JsonString(string response, string key)
+        {
+            try { return Value(Object(Storage.Json().DeserializeObject(response)), key) as string; }
+            catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException || ex is InvalidDataException) { return null; }
+        }
+
         public static string ParseEpicCode(string response)
         {
             response = (response ?? "").Trim();
-            try
-            {
-                var code = Value(Object(Storage.Json().DeserializeObject(response)), "authorizationCode") as string;
-                if (!string.IsNullOrEmpty(code)) return code;
-            }
-            catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException || ex is InvalidDataException) { }
+            var json = JsonString(response, "authorizationCode");
+            if (!string.IsNullOrEmpty(json)) return json;
             Uri uri;
             if (Uri.TryCreate(response, UriKind.Absolute, out uri) && uri.Scheme == Uri.UriSchemeHttps && (uri.Host == "epicgames.com" || uri.Host.EndsWith(".epicgames.com", StringComparison.OrdinalIgnoreCase)))
             {
@@ -69,12 +74,8 @@ namespace VellaRen
 
         public static string ParseEaToken(string response)
         {
-            try
-            {
-                var token = Value(Object(Storage.Json().DeserializeObject((response ?? "").Trim())), "access_token") as string;
-                if (!string.IsNullOrEmpty(token)) return token;
-            }
-            catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException || ex is InvalidDataException) { }
+            var token = JsonString((response ?? "").Trim(), "access_token");
+            if (!string.IsNullOrEmpty(token)) return token;
             // The response may hold secrets, so the message never repeats it.
             throw new ArgumentException("This isn't EA's connection response. Sign in to EA, then use Get connection response and paste the whole page.");
         }
