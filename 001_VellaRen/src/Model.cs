@@ -30,7 +30,11 @@ namespace VellaRen
         public string ConnectorId { get; set; }
         public bool LocalDetected { get; set; }
         public List<string> AccountIds { get; set; }
-        public DateTime LastOpened { get; set; }
+        /// <summary>
+        /// Null until the game is first played; an unset date would not come back from library.json
+        /// as DateTime.MinValue.
+        /// </summary>
+        public DateTime? LastOpened { get; set; }
         /// <summary>
         /// ScriptIgnore keeps UI-only state and computed labels out of library.json.
         /// </summary>

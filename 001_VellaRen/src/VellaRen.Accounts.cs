@@ -340,7 +340,7 @@ namespace VellaRen
             // manual. Any other filter value is treated as a source name.
             visible = visible.Where(g => !g.Missing || g.Owned || g.Manual);
             if (filter == "Favorites") return visible.Where(g => g.Favorite);
-            if (filter == "Recent") return visible.Where(g => g.LastOpened != DateTime.MinValue);
+            if (filter == "Recent") return visible.Where(g => g.LastOpened > DateTime.MinValue);
             return visible.Where(g => g.Source == filter);
         }
     }
