@@ -46,7 +46,6 @@ namespace VellaRen
                 }
                 catch (Exception ex) { result.Messages.Add("Skipped the Epic manifest " + Path.GetFileName(file) + ": " + ex.Message); }
             }
-            result.SuccessfulSources.Add("Epic");
         }
 
         /// <summary>
@@ -106,7 +105,6 @@ namespace VellaRen
                 if (additional.Any(a => (string)a.Element("GameID") == id && (Flag(a, "AutoRunBefore") || Flag(a, "AutoRunAfter")))) game.NeedsLaunchBox = true;
                 result.Add(game);
             }
-            result.SuccessfulSources.Add("LaunchBox");
         }
 
         /// <summary>
