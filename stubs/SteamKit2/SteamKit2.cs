@@ -1,5 +1,5 @@
 // Stand-in for the SteamKit2 package and the Steam network, which are not to be had here. It holds
-// only the types and members that 002_part/src/Program.cs calls. Its "network" is the JSON file
+// only the types and members that Rally.Steam/src/Program.cs calls. Its "network" is the JSON file
 // that the STEAM_STANDIN environment variable names: a list of accounts, each with AccountName,
 // SteamID, RefreshToken and Games (AppId, Name). No connection leaves this machine.
 using System.Collections.Concurrent;

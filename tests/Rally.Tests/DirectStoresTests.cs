@@ -45,7 +45,7 @@ namespace VellaRen.Tests
         public void SteamAccountConnectsAndRefreshesThroughTheHelper()
         {
             Environment.SetEnvironmentVariable("STEAM_STANDIN", Path.Combine(Repository, "stubs", "SteamKit2", "network.example.json"));
-            var helper = Path.Combine(Repository, "001_VellaRen", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "Rally.Steam");
+            var helper = Path.Combine(Repository, "VellaRen", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "Rally.Steam");
             var codes = new List<byte[]>();
             var connected = DirectStores.Steam(null, codes.Add, CancellationToken.None, helper);
             Assert.NotEmpty(codes);
