@@ -30,15 +30,15 @@ namespace VellaRen
 
         public static Dictionary<string, object> Object(object value)
         {
-            var x = value as Dictionary<string, object>;
-            if (x == null) throw new InvalidDataException("A JSON object was expected.");
-            return x;
+            var fields = value as Dictionary<string, object>;
+            if (fields == null) throw new InvalidDataException("A JSON object was expected.");
+            return fields;
         }
 
-        public static object Value(Dictionary<string, object> x, string key)
+        public static object Value(Dictionary<string, object> fields, string key)
         {
             object value;
-            return x.TryGetValue(key, out value) ? value : null;
+            return fields.TryGetValue(key, out value) ? value : null;
         }
 
         /// <summary>
@@ -115,24 +115,24 @@ namespace VellaRen
                 string line;
                 while ((line = process.StandardOutput.ReadLine()) != null)
                 {
-                    var x = Object(Storage.Json().DeserializeObject(line));
-                    switch (Value(x, "type") as string)
+                    var message = Object(Storage.Json().DeserializeObject(line));
+                    switch (Value(message, "type") as string)
                     {
                         case "qr":
-                            if (qr != null) qr(Convert.FromBase64String((string)Value(x, "png")));
+                            if (qr != null) qr(Convert.FromBase64String((string)Value(message, "png")));
                             break;
                         case "account":
-                            account = new StoreAccount { Source = "Steam", Username = (string)Value(x, "username"), Label = (string)Value(x, "username"), ProtectedToken = DirectAccounts.Protect((string)Value(x, "token")) };
+                            account = new StoreAccount { Source = "Steam", Username = (string)Value(message, "username"), Label = (string)Value(message, "username"), ProtectedToken = DirectAccounts.Protect((string)Value(message, "token")) };
                             break;
                         case "library":
-                            account.AccountId = (string)Value(x, "account");
-                            var games = ((IEnumerable)Value(x, "games")).Cast<object>().Select(Object).Select(g => new CatalogGame
+                            account.AccountId = (string)Value(message, "account");
+                            var games = ((IEnumerable)Value(message, "games")).Cast<object>().Select(Object).Select(g => new CatalogGame
                             {
                                 Source = "Steam", StoreId = (string)Value(g, "id"), Title = (string)Value(g, "name"), Target = "steam://rungameid/" + Value(g, "id")
                             }).ToList();
                             return new SteamResult { Account = account, Games = games };
                         case "error":
-                            throw new InvalidOperationException((string)Value(x, "message"));
+                            throw new InvalidOperationException((string)Value(message, "message"));
                     }
                 }
                 cancel.ThrowIfCancellationRequested();

@@ -20,7 +20,7 @@ namespace VellaRen {
   /// Substring(17) skips the "shell:AppsFolder\" prefix; the rest must look like family!app with
   /// only word characters, dots and dashes. Line breaks are rejected before any other check.
   /// </summary>
-  public static bool SafeTarget(string target){ if(string.IsNullOrWhiteSpace(target)||target.IndexOfAny(new[]{'\r','\n'})>=0)return false; if(target.StartsWith(@"shell:AppsFolder\",StringComparison.OrdinalIgnoreCase))return Regex.IsMatch(target.Substring(17),@"^[\w.\-]+![\w.\-]+$"); if(IsUri(target)){Uri u;return Uri.TryCreate(target,UriKind.Absolute,out u)&&Schemes.Contains(u.Scheme);} var x=Path.GetExtension(target).ToLowerInvariant(); return AbsolutePath(target)&&(x==".exe"||x==".lnk"||x==".url"); }
+  public static bool SafeTarget(string target){ if(string.IsNullOrWhiteSpace(target)||target.IndexOfAny(new[]{'\r','\n'})>=0)return false; if(target.StartsWith(@"shell:AppsFolder\",StringComparison.OrdinalIgnoreCase))return Regex.IsMatch(target.Substring(17),@"^[\w.\-]+![\w.\-]+$"); if(IsUri(target)){Uri u;return Uri.TryCreate(target,UriKind.Absolute,out u)&&Schemes.Contains(u.Scheme);} var extension=Path.GetExtension(target).ToLowerInvariant(); return AbsolutePath(target)&&(extension==".exe"||extension==".lnk"||extension==".url"); }
   /// <summary>
   /// Accepts only drive-rooted paths such as C:\ or C:/ and UNC paths with at least server and
   /// share, such as \\srv\share. Relative and rooted-without-drive paths fail.

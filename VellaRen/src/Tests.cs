@@ -221,11 +221,11 @@ namespace VellaRen {
       try {
         var rows = LocalImports.ReadCsv(csv); var library = new Library(); var invalid = new List<string>();
         foreach (var row in rows) { var status = LocalImports.Validate(row); if (status != null) invalid.Add(row.Title + ": " + status); else { row.Selected = true; LocalImports.AddSelected(library, new[] { row }); } }
-        var output_lines = new List<string> { "# Rally game list check", "", "Entries: " + rows.Count, "Unique launch settings: " + library.Games.Count, "Invalid entries: " + invalid.Count, "" };
-        output_lines.AddRange(rows.GroupBy(r => r.Confidence).Select(g => "- " + g.Key + " confidence: " + g.Count()));
-        output_lines.Add(""); output_lines.Add("All paths, arguments, notes and working folders were parsed without importing into your personal library or launching a game. These paths belong to your friend's PC; availability on his drive still needs checking there.");
-        output_lines.AddRange(invalid);
-        File.WriteAllLines(output, output_lines, new System.Text.UTF8Encoding(false));
+        var outputLines = new List<string> { "# Rally game list check", "", "Entries: " + rows.Count, "Unique launch settings: " + library.Games.Count, "Invalid entries: " + invalid.Count, "" };
+        outputLines.AddRange(rows.GroupBy(r => r.Confidence).Select(g => "- " + g.Key + " confidence: " + g.Count()));
+        outputLines.Add(""); outputLines.Add("All paths, arguments, notes and working folders were parsed without importing into your personal library or launching a game. These paths belong to your friend's PC; availability on his drive still needs checking there.");
+        outputLines.AddRange(invalid);
+        File.WriteAllLines(output, outputLines, new System.Text.UTF8Encoding(false));
         return invalid.Count == 0 ? 0 : 1;
       } catch (Exception ex) { File.WriteAllText(output, ex.ToString()); return 1; }
     }

@@ -44,12 +44,12 @@ namespace VellaRen
             if (json == null || Encoding.UTF8.GetByteCount(json) > 8192) throw new InvalidDataException("Update information is too large.");
             try
             {
-                var x = DirectStores.Object(Storage.Json().DeserializeObject(json));
+                var manifest = DirectStores.Object(Storage.Json().DeserializeObject(json));
                 // The schema must be exactly the integer 1; any other type or value is
                 // unsupported.
-                if (!(DirectStores.Value(x, "schema") is int) || (int)DirectStores.Value(x, "schema") != 1)
+                if (!(DirectStores.Value(manifest, "schema") is int) || (int)DirectStores.Value(manifest, "schema") != 1)
                     throw new InvalidDataException("The update information isn't supported.");
-                string version = DirectStores.Value(x, "version") as string;
+                string version = DirectStores.Value(manifest, "version") as string;
                 ParseVersion(version);
                 return new UpdateRelease { VersionText = version };
             }
